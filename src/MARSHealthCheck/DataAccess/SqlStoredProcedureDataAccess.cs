@@ -55,7 +55,7 @@ namespace MARSHealthCheck.DataAccess
                     cmd.CommandType = CommandType.StoredProcedure;
                     SqlCommandBuilder.DeriveParameters(cmd);
 
-                    cmd.Parameters["@Id"].Value = id;
+                    cmd.Parameters.Cast<SqlParameter>().First(p => p.Direction == ParameterDirection.Input).Value = id;
                     cmd.ExecuteNonQuery();
                 }
             }
@@ -74,7 +74,7 @@ namespace MARSHealthCheck.DataAccess
                     cmd.CommandType = CommandType.StoredProcedure;
                     SqlCommandBuilder.DeriveParameters(cmd);
 
-                    cmd.Parameters["@Id"].Value = id;
+                    cmd.Parameters.Cast<SqlParameter>().First(p => p.Direction == ParameterDirection.Input).Value = id;
                     using (var reader = cmd.ExecuteReader())
                     {
                         if (reader.Read())
