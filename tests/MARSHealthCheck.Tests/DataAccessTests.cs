@@ -13,7 +13,7 @@ namespace MARSHealthCheck.Tests
         [Fact]
         public void CreateStoredProceduresWritesTheFiveProceduresFromTheColumnsReplacingOlderOnes()
         {
-            TestDatabase.Create(true);
+            TestDatabase.Create();
             new SqlManagement { ConnectionString = TestDatabase.ConnectionString }.CreateStoredProcedures("HealthCheck", "ServerStatus", "Config");
 
             var expected = new Dictionary<string, string>
@@ -39,7 +39,7 @@ namespace MARSHealthCheck.Tests
         [Fact]
         public void DataAccessInsertsGetsUpdatesListsAndDeletesThroughTheProcedures()
         {
-            TestDatabase.Create(true);
+            TestDatabase.Create();
             var access = new SqlStoredProcedureDataAccess<ServerStatus>();
 
             ServerStatus web01 = access.Insert(new ServerStatus { ServerName = "web01", IsActive = true });
@@ -58,7 +58,7 @@ namespace MARSHealthCheck.Tests
         [Fact]
         public void ListFiltersOnTheColumnsThatHaveAValue()
         {
-            TestDatabase.Create(true);
+            TestDatabase.Create();
             var access = new SqlStoredProcedureDataAccess<ServerStatus>();
             access.Insert(new ServerStatus { ServerName = "web01", IsActive = true });
             access.Insert(new ServerStatus { ServerName = "web02", IsActive = false });

@@ -1,11 +1,7 @@
 using System;
 using System.Configuration;
 using System.Data.Common;
-using System.Data.SqlClient;
 using System.IO;
-using System.Linq;
-using System.Text.RegularExpressions;
-using MARSHealthCheck.DataAccess;
 using MarsFramework.Cryptography;
 using Xunit;
 
@@ -23,29 +19,18 @@ namespace MARSHealthCheck.Tests
             get { return AESEncryptionDecryption.DecryptStringFromBytes_Aes(Convert.FromBase64String(ConfigurationManager.ConnectionStrings["CommerceFulfillment"].ConnectionString)); }
         }
 
-        /// <summary>
-        /// Makes a fresh database from the schema file, and with <paramref name="withProcedures"/> writes ServerStatus's procedures.
-        /// </summary>
-        public static void Create(bool withProcedures)
+        public static void Delete()
         {
             File.Delete((string)new DbConnectionStringBuilder { ConnectionString = ConnectionString }["Data Source"]);
-            using (SqlConnection conn = new SqlConnection(ConnectionString))
-            {
-                conn.Open();
-                string schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Sql", "ServerStatus.sql"));
-                foreach (string batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline).Where(b => b.Trim().Length > 0))
-                {
-                    using (SqlCommand cmd = new SqlCommand(batch, conn))
-                    {
-                        cmd.ExecuteNonQuery();
-                    }
-                }
-            }
+        }
 
-            if (withProcedures)
-            {
-                new SqlManagement { ConnectionString = ConnectionString }.CreateStoredProcedures("HealthCheck", "ServerStatus", "Config");
-            }
+        /// <summary>
+        /// Makes a fresh database as the host's <c>setup</c> does: the schema file, then ServerStatus's procedures.
+        /// </summary>
+        public static void Create()
+        {
+            Delete();
+            Assert.Equal(0, HealthCheckHost.Program.Main(new[] { "setup" }));
         }
     }
 }
