@@ -114,12 +114,12 @@ namespace System.Data.SqlClient
         {
             Dictionary<string, object> variables = this.Parameters.Where(p => p.Direction == ParameterDirection.Input).ToDictionary(p => p.ParameterName, p => p.Value ?? DBNull.Value);
             string sql = this.CommandText;
-            Match match = Procedure.Match(sql);
+            Match match;
             if (this.CommandType == CommandType.StoredProcedure)
             {
                 sql = Procedure.Match(this.FindDefinition()).Groups[4].Value;
             }
-            else if (match.Success)
+            else if ((match = Procedure.Match(sql)).Success)
             {
                 this.Connection.RequireSchema(match.Groups[1].Value);
                 variables = new Dictionary<string, object> { ["@schema"] = match.Groups[1].Value, ["@name"] = match.Groups[2].Value, ["@definition"] = sql };
