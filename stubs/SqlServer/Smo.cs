@@ -1,5 +1,6 @@
 // Stand-in for SQL Server Management Objects (SMO): only the members that the project calls.
-// A database's tables are read from the SQLite file that the connection opens (see SqlClient.cs).
+// A database's tables are read from the SQLite file that the connection opens (see SqlClient.cs); as in SMO, a
+// column of max length has MaximumLength -1.
 namespace Microsoft.SqlServer.Management.Common
 {
     using System.Data.SqlClient;
@@ -67,7 +68,7 @@ namespace Microsoft.SqlServer.Management.Smo
                     {
                         while (column.Read())
                         {
-                            Match type = Regex.Match(column.GetString(1).ToLowerInvariant(), @"^(\w+)(?:\((\d+)\))?");
+                            Match type = Regex.Match(column.GetString(1).ToLowerInvariant(), @"^(\w+)(?:\((-?\d+)\))?");
                             table.Columns.Add(new Column
                             {
                                 Name = column.GetString(0),

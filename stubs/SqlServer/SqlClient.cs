@@ -51,6 +51,7 @@ namespace System.Data.SqlClient
             sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bint\s+IDENTITY\s*(\(\s*\d+\s*,\s*\d+\s*\))?", "INTEGER", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"^\s*DELETE\s+(?!FROM\b)", "DELETE FROM ", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\(\s*max\s*\)", "(-1)", RegexOptions.IgnoreCase);
 
             SqliteCommand command = this.Sqlite.CreateCommand();
             command.CommandText = sql;
@@ -122,6 +123,11 @@ namespace System.Data.SqlClient
             else if ((match = Procedure.Match(sql)).Success)
             {
                 this.Connection.RequireSchema(match.Groups[1].Value);
+                if (Regex.IsMatch(match.Groups[3].Value, @"\((?!\s*(?:[1-9]\d*|max)\s*\))|,\s*\z", RegexOptions.IgnoreCase))
+                {
+                    throw new InvalidOperationException(string.Format("Incorrect syntax in the parameter list of procedure '{0}': a length is a positive number or max, and no comma ends the list.", match.Groups[2].Value));
+                }
+
                 variables = new Dictionary<string, object> { ["@schema"] = match.Groups[1].Value, ["@name"] = match.Groups[2].Value, ["@definition"] = sql };
                 sql = "INSERT INTO INFORMATION_SCHEMA.ROUTINES (ROUTINE_SCHEMA, ROUTINE_NAME, ROUTINE_DEFINITION) VALUES (@schema, @name, @definition)";
             }

@@ -53,6 +53,32 @@ namespace MARSHealthCheck.Tests
             access.Delete(web01.ServerId);
             Assert.Null(access.Get(web01.ServerId));
             Assert.Equal(new[] { web02.ServerId }, access.List(null).Select(s => s.ServerId));
+
+            var withoutKey = new SqlStoredProcedureDataAccess<WithoutKey.ServerStatus>();
+            Assert.Equal("web03", withoutKey.Insert(new WithoutKey.ServerStatus { ServerName = "web03" }).ServerName);
+            Assert.Equal("web02b", withoutKey.Get(web02.ServerId).ServerName);
+        }
+
+        [Fact]
+        public void CreateStoredProceduresServesTablesWithTheKeyLastAMaxLengthOrNoKey()
+        {
+            TestDatabase.Create();
+            using (SqlConnection conn = new SqlConnection(TestDatabase.ConnectionString))
+            {
+                conn.Open();
+                new SqlCommand("CREATE TABLE [Config].[ServerNote] (Note varchar(max), NoteId int IDENTITY(1,1) PRIMARY KEY)", conn).ExecuteNonQuery();
+                new SqlCommand("CREATE TABLE [Config].[ServerTag] (Tag varchar(20))", conn).ExecuteNonQuery();
+            }
+
+            var management = new SqlManagement { ConnectionString = TestDatabase.ConnectionString };
+            management.CreateStoredProcedures("HealthCheck", "ServerNote", "Config");
+            management.CreateStoredProcedures("HealthCheck", "ServerTag", "Config");
+
+            var notes = new SqlStoredProcedureDataAccess<ServerNote>();
+            ServerNote note = notes.Insert(new ServerNote { Note = "disk" });
+            notes.Update(new ServerNote { NoteId = note.NoteId, Note = "disk full" }, new[] { "Note" });
+            Assert.Equal("disk full", notes.List(new Dictionary<string, object> { ["Note"] = "disk full" }).Single().Note);
+            Assert.Empty(new SqlStoredProcedureDataAccess<ServerTag>().List(null));
         }
 
         [Fact]
@@ -68,6 +94,28 @@ namespace MARSHealthCheck.Tests
             Assert.Equal(new[] { "web02" }, access.List(new Dictionary<string, object> { ["ServerName"] = "web02" }).Select(s => s.ServerName));
             Assert.Equal(new[] { "web01" }, access.List(new Dictionary<string, object> { ["IsActive"] = true }).Select(s => s.ServerName));
             Assert.Empty(access.List(new Dictionary<string, object> { ["ServerName"] = "web01", ["IsActive"] = false }));
+        }
+
+        public class ServerNote
+        {
+            public string Note { get; set; }
+
+            public int NoteId { get; set; }
+        }
+
+        public class ServerTag
+        {
+            public string Tag { get; set; }
+        }
+
+        public static class WithoutKey
+        {
+            public class ServerStatus
+            {
+                public string ServerName { get; set; }
+
+                public bool IsActive { get; set; }
+            }
         }
     }
 }

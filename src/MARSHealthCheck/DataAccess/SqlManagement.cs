@@ -68,7 +68,10 @@ namespace MARSHealthCheck.DataAccess
                     this.CreateDeleteProcedure(conn, schema, tableName, version, keyFieldDeclaration, keyFieldWhereClause);
                 }
 
-                this.CreateInsertStoredProcedure(conn, schema, tableName, version, keys.First().Name, cols);
+                if (!string.IsNullOrEmpty(keyFieldWhereClause))
+                {
+                    this.CreateInsertStoredProcedure(conn, schema, tableName, version, keys.First().Name, cols);
+                }
 
                 this.CreateUpdateStoredProcedure(conn, schema, tableName, version, keyFieldDeclaration, keyFieldWhereClause, cols);
             }
@@ -207,13 +210,13 @@ namespace MARSHealthCheck.DataAccess
                         statement.Append(" ");
                         if (fields[i].DataType.Name.Contains("char"))
                         {
-                            statement.Append(string.Format("{0}({1})", fields[i].DataType.Name, fields[i].DataType.MaximumLength));
+                            statement.Append(string.Format("{0}({1})", fields[i].DataType.Name, fields[i].DataType.MaximumLength < 0 ? "max" : (object)fields[i].DataType.MaximumLength));
                         }
                         else
                         {
                             statement.Append(fields[i].DataType.Name);
                         }
-                        if (i < fields.Count - 1)
+                        if (fields.Cast<Column>().Skip(i + 1).Any(fld => !fld.InPrimaryKey))
                         {
                             statement.Append(", ");
                         }
@@ -249,7 +252,7 @@ namespace MARSHealthCheck.DataAccess
                         statement.Append("[");
                         statement.Append(fields[i].Name);
                         statement.Append("]");
-                        if (i < fields.Count - 1)
+                        if (fields.Cast<Column>().Skip(i + 1).Any(fld => !fld.InPrimaryKey))
                         {
                             statement.Append(", ");
                         }
@@ -262,7 +265,7 @@ namespace MARSHealthCheck.DataAccess
                     {
                         statement.Append("@");
                         statement.Append(fields[i].Name);
-                        if (i < fields.Count - 1)
+                        if (fields.Cast<Column>().Skip(i + 1).Any(fld => !fld.InPrimaryKey))
                         {
                             statement.Append(", ");
                         }
@@ -315,9 +318,9 @@ namespace MARSHealthCheck.DataAccess
                         filterFieldDeclarations += ", ";
                     }
 
-                    if (filterField.DataType.Name.Contains("char") || filterField.DataType.Name.Contains("text"))
+                    if (filterField.DataType.Name.Contains("char"))
                     {
-                        filterFieldDeclarations += string.Format("@{0} {1}({2})", filterField.Name, filterField.DataType.Name, filterField.DataType.MaximumLength);
+                        filterFieldDeclarations += string.Format("@{0} {1}({2})", filterField.Name, filterField.DataType.Name, filterField.DataType.MaximumLength < 0 ? "max" : (object)filterField.DataType.MaximumLength);
                     }
                     else 
                     {
@@ -422,7 +425,7 @@ namespace MARSHealthCheck.DataAccess
                     statement.Append(" ");
                     if (fields[i].DataType.Name.Contains("char"))
                     {
-                        statement.Append(string.Format("{0}({1})", fields[i].DataType.Name, fields[i].DataType.MaximumLength));
+                        statement.Append(string.Format("{0}({1})", fields[i].DataType.Name, fields[i].DataType.MaximumLength < 0 ? "max" : (object)fields[i].DataType.MaximumLength));
                     }
                     else { statement.Append(fields[i].DataType.Name); }
                     if (i < fields.Count - 1)
@@ -444,7 +447,7 @@ namespace MARSHealthCheck.DataAccess
                         statement.Append(fields[i].Name);
                         statement.Append("]=@");
                         statement.Append(fields[i].Name);
-                        if (i < fields.Count - 1)
+                        if (fields.Cast<Column>().Skip(i + 1).Any(fld => !fld.InPrimaryKey))
                         {
                             statement.Append(", ");
                         }

@@ -85,7 +85,7 @@ namespace MARSHealthCheck.DataAccess
                             for (short i = 0; i < reader.FieldCount; i++)
                             {
                                 System.Reflection.PropertyInfo prop = t.GetProperty(reader.GetName(i));
-                                if (!reader.IsDBNull(i))
+                                if (!reader.IsDBNull(i) && prop != null)
                                 {
                                     prop.SetValue(returnObj, reader.GetValue(i), null);
                                 }
@@ -153,7 +153,7 @@ namespace MARSHealthCheck.DataAccess
                             for (short i = 0; i < reader.FieldCount; i++)
                             {
                                 System.Reflection.PropertyInfo prop = t.GetProperty(reader.GetName(i));
-                                if (!reader.IsDBNull(i))
+                                if (!reader.IsDBNull(i) && prop != null)
                                 {
                                     prop.SetValue(returnObj, reader.GetValue(i), null);
                                 }
