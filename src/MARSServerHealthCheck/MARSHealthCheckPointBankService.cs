@@ -507,25 +507,25 @@ namespace MARSHealthCheck
 
         private IEvent InitializeEvent(string serviceCode, string clientName, IEvent parentEvent)
         {
-            IEvent intializedEvent = null;
+            IEvent initializedEvent = null;
 
             try
             {
-                intializedEvent = new Obvifen.MMS.Entities.Performance.MMSEvent();
-                intializedEvent.ParentEvent = parentEvent as Obvifen.MMS.Entities.Performance.MMSEvent;
-                intializedEvent.EventID = Guid.NewGuid();
-                intializedEvent.TransactionID = parentEvent.TransactionID;
-                intializedEvent.ServiceID = EventServiceHelper.GetServiceIdFromServiceCode(serviceCode);
-                intializedEvent.ClientName = clientName;
-                intializedEvent.StartDateTime = DateTime.Now;
-                intializedEvent.Mode = Obvifen.MMS.Entities.Performance.Mode.New;
+                initializedEvent = new Obvifen.MMS.Entities.Performance.MMSEvent();
+                initializedEvent.ParentEvent = parentEvent as Obvifen.MMS.Entities.Performance.MMSEvent;
+                initializedEvent.EventID = Guid.NewGuid();
+                initializedEvent.TransactionID = parentEvent.TransactionID;
+                initializedEvent.ServiceID = EventServiceHelper.GetServiceIdFromServiceCode(serviceCode);
+                initializedEvent.ClientName = clientName;
+                initializedEvent.StartDateTime = DateTime.Now;
+                initializedEvent.Mode = Obvifen.MMS.Entities.Performance.Mode.New;
             }
             catch
             {
                 throw;
             }
 
-            return intializedEvent;
+            return initializedEvent;
         }
 
         private long GetStatusCodeFromErrorMessage(string errorMessage)
@@ -576,7 +576,7 @@ namespace MARSHealthCheck
                         {
                             foreach (KeyValuePair<string, string> parameter in parameters)
                             {
-                                detailedMessage = detailedMessage.Replace(string.Format("{0}", parameter.Key), parameter.Value);
+                                detailedMessage = detailedMessage.Replace(parameter.Key, parameter.Value);
                                 detailedMessage = detailedMessage.Replace("{", "");
                                 detailedMessage = detailedMessage.Replace("}", "");
                             }
