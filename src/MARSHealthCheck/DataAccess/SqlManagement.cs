@@ -66,10 +66,6 @@ namespace MARSHealthCheck.DataAccess
                 if (!string.IsNullOrEmpty(keyFieldWhereClause))
                 {
                     this.CreateDeleteProcedure(conn, schema, tableName, version, keyFieldDeclaration, keyFieldWhereClause);
-                }
-
-                if (!string.IsNullOrEmpty(keyFieldWhereClause))
-                {
                     this.CreateInsertStoredProcedure(conn, schema, tableName, version, keys.First().Name, cols);
                 }
 
@@ -293,12 +289,11 @@ namespace MARSHealthCheck.DataAccess
 
         private void CreateListStoredProcedure(SqlConnection conn, string schema, string tableName, short version, ColumnCollection fields, List<Column> filterFields)
         {
-            string filterFieldList = string.Empty, whereClause = string.Empty, filterFieldDeclarations = string.Empty;
+            string whereClause = string.Empty, filterFieldDeclarations = string.Empty;
             if (filterFields != null && filterFields.Count > 0)
             {
                 foreach (Column filterField in filterFields)
                 {
-                    filterFieldList += filterField.Name;
                     if (!string.IsNullOrEmpty(whereClause))
                     {
                         whereClause += " AND ";

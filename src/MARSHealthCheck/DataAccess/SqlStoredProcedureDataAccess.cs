@@ -38,8 +38,7 @@ namespace MARSHealthCheck.DataAccess
         public SqlStoredProcedureDataAccess()
         {
             this.VersionNumber = 1;
-            string connectionString = AESEncryptionDecryption.DecryptStringFromBytes_Aes(Convert.FromBase64String(ConfigurationManager.ConnectionStrings["CommerceFulfillment"].ConnectionString));
-            this.ConnectionString = connectionString;
+            this.ConnectionString = AESEncryptionDecryption.DecryptStringFromBytes_Aes(Convert.FromBase64String(ConfigurationManager.ConnectionStrings["CommerceFulfillment"].ConnectionString));
             this.SchemaName = "Config";
             this.TableName = typeof(T).Name;
         }
